@@ -375,7 +375,7 @@ internal static class DocsPublic
     {
         // The block always shows the default version through a non-admin view, whoever is viewing
         // the page that holds it.
-        var v       = await DocsView.CreateAsync(ctx, DocsUrls.Current(ctx), null, isAdmin: false, ct);
+        var v       = await DocsView.CreateAsync(ctx, DocsUrls.Current(ctx), null, asAdmin: false, ct);
         var heading = ctx.Block?.Get("heading") ?? "";
         // Any layout value other than "list", including a missing one, gives "cards".
         var layout  = ctx.Block?.Get("layout") == "list" ? "list" : "cards";

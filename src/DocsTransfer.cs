@@ -789,14 +789,14 @@ internal static class DocsTransfer
             Ui.Muted(ctx.T("docs.io.exportHelp", total)),
             Ui.Button(ctx.T("docs.io.exportButton"), Url + "?export=1", UiButtonKind.Primary, icon: "ti-download"));
 
-        var import = Ui.Card(ctx.T("docs.io.importTitle"),
+        var importCard = Ui.Card(ctx.T("docs.io.importTitle"),
             Ui.Muted(ctx.T("docs.io.importHelp")),
             Ui.Html("<pre style=\"margin:0;white-space:pre-wrap;font-size:.86em\">"
                 + E(Example) + "</pre>"),
             Ui.Form(Ui.File("zip", ctx.T("docs.io.file"), ".zip,application/zip") with { Required = true },
                 Ui.FormActions(Ui.Submit(ctx.T("docs.io.check"), action: "check", icon: "ti-list-check"))) with { Upload = true, Narrow = true });
 
-        return PluginResult.Page(Ui.Stack(export, import), ctx.T("docs.admin.transfer"));
+        return PluginResult.Page(Ui.Stack(export, importCard), ctx.T("docs.admin.transfer"));
     }
 
     /// <summary>Languages that may appear in an archive: the URL languages plus the default.</summary>

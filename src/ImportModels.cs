@@ -8,7 +8,7 @@ namespace NorreRo.Plugin.Docs
 
     /// <summary>The result of dry-running an import: what would happen to one file.</summary>
     internal sealed record PlanItem(DocFile File,
-        string Status, string Title, IReadOnlyList<string> Changes, string Error)
+        string Status, string Title, IReadOnlyList<string> Changes, string? Error = null)
     {
         /// <summary>Media files this article references that are not present yet.</summary>
         public IReadOnlyList<string> NewImages { get; init; } = System.Array.Empty<string>();

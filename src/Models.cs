@@ -164,3 +164,9 @@ internal sealed class DocTree
         return new DocTree { Roots = roots, Flat = flat };
     }
 }
+
+/// <summary>A rendered page: its HTML and the headings of its table of contents.</summary>
+public sealed record RenderedDoc(string Html, IReadOnlyList<TocEntry> Toc);
+
+/// <summary>One heading of a rendered page: its level, anchor id and text.</summary>
+public sealed record TocEntry(int Level, string Id, string Text);
