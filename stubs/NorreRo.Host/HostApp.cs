@@ -219,7 +219,7 @@ public static class HostApp
         + ".btn{display:inline-flex;gap:4px;align-items:center;padding:5px 12px;border:1px solid var(--line);border-radius:6px;background:var(--surface);color:inherit;text-decoration:none;font:inherit;cursor:pointer}"
         + ".btn-primary{background:var(--accent);border-color:var(--accent);color:#fff}.btn-danger{color:#b91c1c;border-color:#fca5a5}"
         + ".ui-action{display:inline}.narrow{max-width:560px}table.data{width:100%;border-collapse:collapse;background:var(--surface)}"
-        + "table.data td,table.data th{border-bottom:1px solid var(--line);padding:6px 8px;text-align:left;vertical-align:top}.right{text-align:right}"
+        + "table.data td{overflow-wrap:anywhere}table.data td,table.data th{border-bottom:1px solid var(--line);padding:6px 8px;text-align:left;vertical-align:top}.right{text-align:right}"
         + ".tabs{display:flex;gap:4px;flex-wrap:wrap}.tabs a{padding:5px 12px;border-radius:6px;text-decoration:none;color:inherit}.tabs a.active{background:var(--hover);color:var(--accent)}"
         + ".badge{padding:1px 8px;border-radius:99px;font-size:.8em;background:var(--hover)}.alert{padding:10px 14px;border-radius:8px;border:1px solid var(--line);background:var(--surface)}"
         + ".tone-danger{border-color:#fca5a5;background:#fef2f2}.tone-success{border-color:#86efac;background:#f0fdf4}.tone-info{border-color:#93c5fd;background:#eff6ff}"

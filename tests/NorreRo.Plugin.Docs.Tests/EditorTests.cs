@@ -1,0 +1,81 @@
+using System.Net;
+using System.Text.Json.Nodes;
+
+namespace NorreRo.Plugin.Docs.Tests;
+
+/// <summary>The visual editor's server side, the convert endpoint, and the two browser scripts the pages load.</summary>
+public class EditorTests
+{
+    private const string Body = "Vorwort\n\n## Kopf\n\nErster   Absatz mit *Stil*.\n\n- [ ] offen\n\n```js\nlet a = 1;\n```\n";
+
+    private static async Task<JsonNode> ConvertAsync(Site site, params (string, string)[] fields)
+    {
+        var r = await site.PostAsync("/admin/p/docs/convert", [("lang", "de"), ("v", ""), .. fields]);
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        return JsonNode.Parse(await r.Content.ReadAsStringAsync())!;
+    }
+
+    [Fact]
+    public async Task ConvertKeepsUntouchedBlocksAndRewritesEditedOnes()
+    {
+        await using var site = await Site.StartAsync();
+        await site.PutPagesAsync(new { path = "ziel", title = "Ziel", body = "## Ports" });
+        var state = await ConvertAsync(site, ("action", "visual"), ("body", Body + "\n[Ziel](doc:ziel#ports)\n"));
+        var blocks = state["blocks"]!.AsArray();
+        Assert.Equal("Erster   Absatz mit *Stil*.\n\n", blocks[2]!["raw"]!.GetValue<string>());
+        Assert.Contains("<input type=\"checkbox\">", blocks[3]!["html"]!.GetValue<string>());
+        Assert.Contains("data-lang=\"js\"", blocks[4]!["html"]!.GetValue<string>());
+        Assert.Contains("<a href=\"doc:ziel#ports\" class=\"docs-doclink\">Ziel</a>", blocks[5]!["html"]!.GetValue<string>());
+
+        // As the script hands it back: the heading edited, the task box ticked, the rest untouched.
+        blocks[1] = new JsonObject { ["html"] = "<h3>Neuer <b>Kopf</b></h3>" };
+        blocks[3] = new JsonObject { ["html"] = "<ul><li class=\"docs-task\"><input type=\"checkbox\" checked> offen</li></ul>" };
+        blocks[4]!["html"] = "ignored while raw stands";
+        var markdown = (await ConvertAsync(site, ("action", "markdown"), ("visual", state.ToJsonString())))["markdown"]!.GetValue<string>();
+        Assert.Equal("Vorwort\n\n### Neuer **Kopf**\n\nErster   Absatz mit *Stil*.\n\n- [x] offen\n\n```js\nlet a = 1;\n```\n\n[Ziel](doc:ziel#ports)\n", markdown);
+
+        var preview = await ConvertAsync(site, ("action", "preview"), ("mode", "visual"), ("visual", state.ToJsonString()), ("title", "Titel"));
+        Assert.StartsWith("<!doctype html>", preview["html"]!.GetValue<string>());
+        Assert.Contains("<h1>Titel</h1>", preview["html"]!.GetValue<string>());
+        Assert.Contains("<a href=\"/docs/ziel#ports\">Ziel</a>", preview["html"]!.GetValue<string>());
+        Assert.Equal(markdown, preview["markdown"]!.GetValue<string>());
+        Assert.Null((await ConvertAsync(site, ("action", "preview"), ("mode", "md"), ("body", "x")))["markdown"]);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await site.PostAsync("/admin/p/docs/convert", ("action", "markdown"), ("visual", "[]"))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await site.PostAsync("/admin/p/docs/convert", ("action", "nichts"))).StatusCode);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await site.Client.GetAsync("/admin/p/docs/convert")).StatusCode);
+    }
+
+    [Fact]
+    public async Task SavingInVisualModeStoresTheStateAsMarkdown()
+    {
+        await using var site = await Site.StartAsync();
+        await site.PutPagesAsync(new { path = "seite", title = "Seite", body = Body });
+        var editor = await site.GetAsync("/admin/p/docs/pages/1");
+        Assert.Contains("<form method=\"post\" id=\"docs-page-form\"", editor);
+        Assert.Contains("<input type=\"hidden\" name=\"md_mode\" value=\"md\">", editor);
+        Assert.Contains("<div id=\"docs-ed-config\" hidden data-url=\"/admin/p/docs/convert\" data-lang=\"de\" data-v=\"\"", editor);
+        Assert.Contains("<script src=\"/assets/docs/docs-editor.js\"></script>", editor);
+        Assert.Contains("<button type=\"button\" class=\"btn btn-primary\" data-docs-ed-doc-go=\"\">", editor);
+
+        var state = await ConvertAsync(site, ("action", "visual"), ("body", Body));
+        state["blocks"]!.AsArray().RemoveAt(4);
+        state["blocks"]!.AsArray().Add(new JsonObject { ["html"] = "<p>Neu mit <a class=\"docs-doclink\" href=\"doc:seite#kopf\">Link</a></p>" });
+        await site.PostAsync("/admin/p/docs/pages/1", ("action", "save"), ("title", "Seite"), ("parent", "0"), ("body", "veraltet"),
+            ("md_mode", "visual"), ("md_visual", state.ToJsonString()), ("published", "1"));
+        var (_, page) = await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages/1");
+        Assert.Equal("Vorwort\n\n## Kopf\n\nErster   Absatz mit *Stil*.\n\n- [ ] offen\n\nNeu mit [Link](doc:seite#kopf)\n", page!["body"]!.GetValue<string>());
+    }
+
+    [Theory]
+    [InlineData("docs.js", "data-docs-copy")]
+    [InlineData("docs-editor.js", "md_visual")]
+    public async Task BrowserScriptsAreServed(string file, string uses)
+    {
+        await using var site = await Site.StartAsync();
+        var r = await site.Client.GetAsync("/assets/docs/" + file);
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        Assert.Equal("text/javascript", r.Content.Headers.ContentType!.MediaType);
+        Assert.Contains(uses, await r.Content.ReadAsStringAsync());
+    }
+}
