@@ -298,11 +298,11 @@ public static class HostApp
     private static async Task<IResult> MediaAsync(PluginHost host, HttpContext http)
     {
         var ctx = await ContextAsync(host, http);
-        if (ctx.Request.IsPost && ctx.Request.File("file") is { } file && http.Request.Form.Files.GetFile("file") is { } f)
+        if (ctx.Request.IsPost && http.Request.HasFormContentType && http.Request.Form.Files.GetFile("file") is { } file)
         {
             using var ms = new MemoryStream();
-            await file.OpenRead().CopyToAsync(ms);
-            var added = await host.AddMediaAsync(f.FileName, ms.ToArray(), http.RequestAborted);
+            await file.CopyToAsync(ms);
+            var added = await host.AddMediaAsync(file.FileName, ms.ToArray(), http.RequestAborted);
             return await ResultAsync(host, http, ctx, PluginResult.Redirect("/admin/media", added.Ok ? "Uploaded " + added.Url : added.Error, !added.Ok));
         }
         var used = new HashSet<string>(StringComparer.Ordinal);

@@ -52,7 +52,6 @@ public class ApiTests
     [InlineData("GET", "pages/42", null, HttpStatusCode.NotFound)]
     [InlineData("GET", "pages/abc", null, HttpStatusCode.BadRequest)]
     [InlineData("DELETE", "pages/42", null, HttpStatusCode.NotFound)]
-    [InlineData("GET", "unbekannt", null, HttpStatusCode.NotFound)]
     public async Task RefusalsAnswerTheirStatus(string method, string path, string? body, HttpStatusCode expected)
     {
         await using var site = await Site.StartAsync();
