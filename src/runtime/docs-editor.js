@@ -82,8 +82,8 @@
   button('docLink', function () { openDocDialog(); }, true);
   button('image', function () { image(); }, true);
   sep(true);
-  button('ul', function () { exec('insertUnorderedList'); }, true);
-  button('ol', function () { exec('insertOrderedList'); }, true);
+  button('ul', function () { list('insertUnorderedList'); }, true);
+  button('ol', function () { list('insertOrderedList'); }, true);
   button('task', function () { task(); }, true);
   button('quote', function () { exec('formatBlock', '<blockquote>'); }, true);
   button('callout', function () { insertBlock(callout('note', '<p><br></p>')); }, true);
@@ -157,8 +157,12 @@
     var nodes = Array.prototype.slice.call(content.childNodes);
     for (var k = 0; k < nodes.length; k++) {
       var node = nodes[k];
-      if (node.nodeType === 3) {
-        if (node.textContent.trim()) blocks.push({ html: '<p>' + escapeHtml(node.textContent) + '</p>' });
+      if (loose(node)) {
+        // A line the browser left loose in the document, its text and inline tags, is one paragraph.
+        var line = el('p');
+        while (k < nodes.length && loose(nodes[k])) line.appendChild(nodes[k++].cloneNode(true));
+        k--;
+        if (line.textContent.trim()) blocks.push({ html: line.outerHTML });
         continue;
       }
       if (node.nodeType !== 1) continue;
@@ -178,6 +182,10 @@
       }
     }
     return { lead: lead, blocks: blocks };
+  }
+
+  function loose(node) {
+    return node.nodeType === 3 || node.nodeType === 1 && !node.hasAttribute('data-docs-i') && getComputedStyle(node).display === 'inline';
   }
 
   function escapeHtml(s) {
@@ -272,6 +280,19 @@
     s.addRange(saved);
   }
 
+  // The browser may leave a new list inside the paragraph it was made from: the list is lifted out.
+  function list(command) {
+    exec(command);
+    var s = window.getSelection();
+    var at = s.rangeCount ? [s.anchorNode, s.anchorOffset] : null;
+    Array.prototype.forEach.call(content.querySelectorAll('p > ul, p > ol'), function (l) {
+      var p = l.parentNode;
+      p.parentNode.insertBefore(l, p);
+      if (!p.textContent.trim()) p.remove();
+    });
+    if (at) s.collapse(at[0], at[1]);
+  }
+
   function insertHtml(html) {
     content.focus();
     document.execCommand('insertHTML', false, html);
@@ -311,8 +332,8 @@
     return s.rangeCount && content.contains(s.anchorNode) ? topBlock(s.anchorNode) : null;
   }
 
-  /** Puts a new block after the block the cursor is in, or at the end. */
-  function insertBlock(html) {
+  /** Puts a new block after the block the cursor is in, or at the end, with the cursor at its start or end. */
+  function insertBlock(html, atEnd) {
     var holder = document.createElement('template');
     holder.innerHTML = html;
     var node = holder.content.firstChild;
@@ -320,8 +341,8 @@
     if (after && after.nextSibling) content.insertBefore(node, after.nextSibling);
     else content.appendChild(node);
     var range = document.createRange();
-    range.selectNodeContents(node.querySelector('p,td,code') || node);
-    range.collapse(true);
+    range.selectNodeContents(node.querySelector('p:not([contenteditable=false]),td,code,li') || node);
+    range.collapse(!atEnd);
     var s = window.getSelection();
     s.removeAllRanges();
     s.addRange(range);
@@ -352,7 +373,7 @@
       edited();
       return;
     }
-    insertBlock('<ul><li class="docs-task"><input type="checkbox"> ' + escapeHtml(selectedText()) + '</li></ul>');
+    insertBlock('<ul><li class="docs-task"><input type="checkbox"> ' + escapeHtml(selectedText()) + '</li></ul>', true);
   }
 
   function table() {

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Microsoft.Playwright;
 
 namespace NorreRo.Plugin.Docs.Tests;
 
@@ -67,15 +69,76 @@ public class EditorTests
         Assert.Equal("Vorwort\n\n## Kopf\n\nErster   Absatz mit *Stil*.\n\n- [ ] offen\n\nNeu mit [Link](doc:seite#kopf)\n", page!["body"]!.GetValue<string>());
     }
 
-    [Theory]
-    [InlineData("docs.js", "data-docs-copy")]
-    [InlineData("docs-editor.js", "md_visual")]
-    public async Task BrowserScriptsAreServed(string file, string uses)
+    [Fact]
+    public async Task ReaderScriptCopiesCodeAndMarksTheHeadingInView()
     {
         await using var site = await Site.StartAsync();
-        var r = await site.Client.GetAsync("/assets/docs/" + file);
-        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-        Assert.Equal("text/javascript", r.Content.Headers.ContentType!.MediaType);
-        Assert.Contains(uses, await r.Content.ReadAsStringAsync());
+        var filler = string.Concat(Enumerable.Repeat("Ein Absatz, der Platz nimmt.\n\n", 40));
+        await site.PutPagesAsync(new { path = "code", title = "Code", body = "## Eins\n\n```sh\necho eins\n```\n\n" + filler + "## Zwei\n\n```js\nlet zwei = 2;\n```\n\n" + filler });
+        var page = await site.BrowseAsync();
+        await page.GotoAsync("/docs/code");
+        var copy = page.Locator("button[data-docs-copy]");
+        await Assertions.Expect(copy).ToHaveCountAsync(2);
+        await Assertions.Expect(copy.Nth(0)).ToBeVisibleAsync();
+        await copy.Nth(1).ClickAsync();
+        await Assertions.Expect(copy.Nth(1)).ToHaveTextAsync((await copy.Nth(1).GetAttributeAsync("data-copied"))!);
+        Assert.Equal("let zwei = 2;", await page.EvaluateAsync<string>("navigator.clipboard.readText()"));
+
+        await Assertions.Expect(page.Locator(".docs-toc a[href='#eins']")).ToHaveClassAsync(new Regex("docs-current"));
+        await page.EvaluateAsync("document.getElementById('zwei').scrollIntoView()");
+        await Assertions.Expect(page.Locator(".docs-toc a[href='#zwei']")).ToHaveClassAsync(new Regex("docs-current"));
+        await Assertions.Expect(page.Locator(".docs-toc a[href='#eins']")).Not.ToHaveClassAsync(new Regex("docs-current"));
+    }
+
+    [Fact]
+    public async Task VisualEditorStoresWhatWasEditedAndKeepsTheRest()
+    {
+        await using var site = await Site.StartAsync();
+        await site.PutPagesAsync(new { path = "ziel", title = "Ziel", body = "## Ports" },
+            new { path = "seite", title = "Seite", body = "Vorwort\n\n## Kopf\n\nErster   Absatz mit *Stil*.\n\nPunkt eins\n\nLetzter Absatz.\n" });
+        var page = await site.BrowseAsync();
+        var visual = page.Locator(".docs-ed-visual .docs-content");
+        async Task EndOf(string text) { await visual.GetByText(text).ClickAsync(); await page.Keyboard.PressAsync("End"); }
+        Task Press(string button) => page.ClickAsync($"[data-docs-ed={button}]");
+        async Task<string> SaveAsync(long id)
+        {
+            await page.ClickAsync("button[name=action][value=save]");
+            await page.WaitForURLAsync($"**/pages/{id}*");
+            return (await site.SendJsonAsync(HttpMethod.Get, $"/api/p/docs/pages/{id}")).Json!["body"]!.GetValue<string>();
+        }
+
+        await page.GotoAsync("/admin/p/docs/pages/2");
+        await Press("visual");
+        await EndOf("Vorwort");
+        await page.Keyboard.TypeAsync(" ergänzt");
+        await EndOf("Punkt eins");
+        await Press("ul");
+        await EndOf("Letzter Absatz.");
+        await page.Keyboard.TypeAsync(" ");
+        await Press("docLink");
+        await page.SelectOptionAsync("#docs-ed-doc-page", "ziel");
+        await page.FillAsync("#docs-ed-doc-anchor", "ports");
+        await page.ClickAsync("[data-docs-ed-doc-go]");
+        await Press("callout");
+        await page.Keyboard.TypeAsync("Vorsicht Text.");
+        await Press("task");
+        await page.Keyboard.TypeAsync("Neue Aufgabe");
+        await visual.Locator("li.docs-task input").CheckAsync();
+        Assert.Equal("Vorwort ergänzt\n\n## Kopf\n\nErster   Absatz mit *Stil*.\n\n- Punkt eins\n\nLetzter Absatz. [Ziel](doc:ziel#ports)\n\n"
+            + "> [!NOTE]\n> Vorsicht Text.\n\n- [x] Neue Aufgabe\n", await SaveAsync(2));
+
+        // A new page's first line, typed with a bold word in it, stays one paragraph.
+        await page.GotoAsync("/admin/p/docs/pages/0?parent=0&lang=de&v=");
+        await page.FillAsync("input[name=title]", "Neu");
+        await Press("visual");
+        await visual.ClickAsync();
+        await page.Keyboard.TypeAsync("Welcome to the ");
+        await Press("bold");
+        await page.Keyboard.TypeAsync("docs");
+        await Press("bold");
+        await page.Keyboard.TypeAsync(" today.");
+        await page.Keyboard.PressAsync("Enter");
+        await page.Keyboard.TypeAsync("More text.");
+        Assert.Equal("Welcome to the **docs** today.\n\nMore text.\n", await SaveAsync(3));
     }
 }

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Playwright;
 using NorreRo.Host;
 
 namespace NorreRo.Plugin.Docs.Tests;
@@ -15,6 +16,8 @@ public sealed class Site : IAsyncDisposable
 {
     private static long _revisions;
     private readonly WebApplication _app;
+    private IPlaywright? _playwright;
+    private IBrowser? _browser;
 
     public HttpClient Client { get; }
     public PluginHost Host { get; }
@@ -46,7 +49,7 @@ public sealed class Site : IAsyncDisposable
         return await r.Content.ReadAsStringAsync();
     }
 
-    /// <summary>Posts a form and answers where its redirect leads, or the page when it answers itself.</summary>
+    /// <summary>Posts a form and answers the response as it comes, a redirect not followed.</summary>
     public async Task<HttpResponseMessage> PostAsync(string url, params (string Key, string Value)[] form) =>
         await Client.PostAsync(url, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Key, f.Value))));
 
@@ -68,8 +71,23 @@ public sealed class Site : IAsyncDisposable
         Assert.True(json!["ok"]!.GetValue<bool>(), json.ToJsonString());
     }
 
+    /// <summary>A page of Debian's Chromium, driven by Playwright, on this host, which may use the clipboard.</summary>
+    public async Task<IPage> BrowseAsync()
+    {
+        _playwright = await Playwright.CreateAsync();
+        _browser = await _playwright.Chromium.LaunchAsync(new()
+        {
+            ExecutablePath = "/usr/bin/chromium",
+            Args = ["--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run"],
+        });
+        var context = await _browser.NewContextAsync(new() { BaseURL = Client.BaseAddress!.ToString(), Permissions = ["clipboard-read", "clipboard-write"] });
+        return await context.NewPageAsync();
+    }
+
     public async ValueTask DisposeAsync()
     {
+        if (_browser is not null) await _browser.DisposeAsync();
+        _playwright?.Dispose();
         Client.Dispose();
         await _app.DisposeAsync();
     }
