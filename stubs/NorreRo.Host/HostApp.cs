@@ -23,6 +23,8 @@ public static class HostApp
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        // Uploads well past the plug-in's 50 MiB zip limit reach it, so its own size check decides.
+        builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 100L << 20);
         var host = new PluginHost(new DocsPlugin(), builder.Configuration["Site:Cultures"] ?? "de,en");
         builder.Services.AddSingleton(host);
         var app = builder.Build();
@@ -134,7 +136,7 @@ public static class HostApp
     private const string PublicCss = "body{margin:0;font:16px/1.6 system-ui,sans-serif;color:#1f2937}"
         + ".host-top{display:flex;flex-wrap:wrap;gap:18px;align-items:center;padding:10px 24px;border-bottom:1px solid #e5e7eb}"
         + ".host-top ul{list-style:none;display:flex;flex-wrap:wrap;gap:18px;margin:0;padding:0}.host-top li ul{gap:8px;font-size:.9em}"
-        + ".host-top a{text-decoration:none;color:inherit}.container{margin:0 auto;padding:24px}";
+        + ".host-top a{text-decoration:none;color:inherit}.container{margin:0 auto;padding:24px;box-sizing:border-box}";
 
     private static async Task<string> MenuAsync(PluginHost host, HostContext ctx)
     {

@@ -21,11 +21,15 @@ public sealed class PluginHost : IPluginSite, IPluginSettings, IPluginFiles
     public List<(string Name, byte[] Content)> Uploads { get; } = [];
     /// <summary>Admin sessions by cookie, each with the flash message of its last redirect.</summary>
     public ConcurrentDictionary<string, (string Text, bool Error)?> Sessions { get; } = new();
-    private readonly HtmlSanitizer _sanitizer = new();
+    // The sanitiser keeps the markup the plug-in's renderer emits (classes, data- attributes, the
+    // code block's copy button); scripts, event handlers and javascript: URLs still go.
+    private readonly HtmlSanitizer _sanitizer = new() { AllowDataAttributes = true };
 
     public PluginHost(IPlugin plugin, string cultures)
     {
         Locales = cultures.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        _sanitizer.AllowedAttributes.UnionWith(["class", "hidden", "role", "loading"]);
+        _sanitizer.AllowedTags.Add("button");
         plugin.Configure(Registry);
     }
 

@@ -48,12 +48,19 @@ public class AdminTests
         await site.PostAsync("/admin/p/docs/pages/0", ("action", "save"), ("title", "Kind"), ("lang", "de"), ("parent", "1"), ("body", "k"), ("published", "1"));
         Assert.Equal("ueber-uns,ueber-uns/kind", await PathsAsync(site));
 
-        await site.PostAsync("/admin/p/docs/pages/1", ("action", "save"), ("title", "Über uns"), ("parent", "0"), ("body", "## Kopf\n\n**fett**"),
+        const string markdown = "## Kopf\n\n```bash\necho hi\n```\n\n> [!TIP]\n> **fett**";
+        await site.PostAsync("/admin/p/docs/pages/1", ("action", "save"), ("title", "Über uns"), ("parent", "0"), ("body", markdown),
             ("format", "html"), ("published", "1"));
         var html = (await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages/1")).Json!;
         Assert.Equal("html", html["format"]!.GetValue<string>());
-        Assert.Equal("<h2>Kopf</h2><p><strong>fett</strong></p>", html["body"]!.GetValue<string>());
+        Assert.Equal("<h2>Kopf</h2><div class=\"docs-code docs-code-has-head\"><div class=\"docs-code-head\"><span class=\"docs-code-lang\">bash</span></div>"
+            + "<pre><code class=\"language-bash\">echo hi</code></pre></div><div class=\"docs-callout docs-callout-tip\" role=\"note\">"
+            + "<p class=\"docs-callout-title\">Tipp</p><p><strong>fett</strong></p></div>", html["body"]!.GetValue<string>());
         Assert.Contains("<textarea name=\"body_html\" rows=\"20\" class=\"rich\">", await site.GetAsync("/admin/p/docs/pages/1"));
+        // And back: the fence keeps its language and the callout its kind.
+        await site.PostAsync("/admin/p/docs/pages/1", ("action", "save"), ("title", "Über uns"), ("parent", "0"),
+            ("body_html", html["body"]!.GetValue<string>()), ("format", "md"), ("published", "1"));
+        Assert.Equal(markdown + "\n", (await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages/1")).Json!["body"]!.GetValue<string>());
 
         var start = await site.GetAsync("/admin/p/docs/pages/0?translationOf=1&lang=en&v=");
         Assert.Contains("Übersetzung von „Über uns“ (DE)", start);
@@ -106,6 +113,7 @@ public class AdminTests
         Assert.Contains("nicht mehr da", await PostAndFollowAsync(site, "/admin/p/docs/transfer", ("action", "apply"), ("hash", hash)));
 
         Assert.Contains("Das ist keine lesbare ZIP-Datei.", await UploadAsync(site, Encoding.UTF8.GetBytes("kein zip")));
+        Assert.Contains("Die Datei ist zu groß", await UploadAsync(site, new byte[(50 << 20) + 1]));
         Assert.Contains("Bitte eine ZIP-Datei wählen.", await PostAndFollowAsync(site, "/admin/p/docs/transfer", ("action", "check")));
     }
 
@@ -124,14 +132,18 @@ public class AdminTests
         var form = await site.GetAsync("/admin/p/docs/_settings");
         Assert.Contains("<select name=\"homeLayout\"><option value=\"cards\" selected>Karten</option>", form);
         await PostAndFollowAsync(site, "/admin/p/docs/_settings", ("title", "Handbuch"), ("intro", "Hallo."), ("homeLayout", "list"),
-            ("toc", "1"), ("customCss", ".docs{color:red}"));
+            ("customCss", ".docs{color:red}"));
         var home = await site.GetAsync("/docs");
         Assert.Contains("<title>Handbuch</title>", home);
         Assert.Contains("Hallo.", home);
         Assert.Contains("<ul class=\"docs-section-list\">", home);
         Assert.Contains(".docs{color:red}", home);
         Assert.Contains("<meta name=\"robots\" content=\"noindex\">", home);
-        Assert.DoesNotContain("<nav class=\"docs-pager\"", await site.GetAsync("/docs/start"));
+        // Unticked boxes switch the table of contents, the pager and the date off.
+        var page = await site.GetAsync("/docs/start");
+        Assert.DoesNotContain("<aside class=\"docs-toc\">", page);
+        Assert.DoesNotContain("<nav class=\"docs-pager\"", page);
+        Assert.DoesNotContain("<span class=\"docs-updated\">", page);
     }
 
     [Fact]

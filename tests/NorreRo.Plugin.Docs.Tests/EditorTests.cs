@@ -77,6 +77,7 @@ public class EditorTests
         await site.PutPagesAsync(new { path = "code", title = "Code", body = "## Eins\n\n```sh\necho eins\n```\n\n" + filler + "## Zwei\n\n```js\nlet zwei = 2;\n```\n\n" + filler });
         var page = await site.BrowseAsync();
         await page.GotoAsync("/docs/code");
+        Assert.True(await page.EvaluateAsync<bool>("document.documentElement.scrollWidth <= innerWidth"), "the page is wider than the window");
         var copy = page.Locator("button[data-docs-copy]");
         await Assertions.Expect(copy).ToHaveCountAsync(2);
         await Assertions.Expect(copy.Nth(0)).ToBeVisibleAsync();

@@ -66,17 +66,6 @@ public class PublicTests
     }
 
     [Fact]
-    public async Task SettingsSwitchOffTocPagerAndDate()
-    {
-        await using var site = await SeededAsync();
-        foreach (var key in new[] { "toc", "prevNext", "lastUpdated" }) site.Host.Values[key] = "false";
-        var html = await site.GetAsync("/docs/start");
-        Assert.DoesNotContain("<aside class=\"docs-toc\">", html);
-        Assert.DoesNotContain("<nav class=\"docs-pager\"", html);
-        Assert.DoesNotContain("<span class=\"docs-updated\">", html);
-    }
-
-    [Fact]
     public async Task SearchMarksHitsAndCounts()
     {
         await using var site = await SeededAsync();
@@ -100,6 +89,13 @@ public class PublicTests
         Assert.Contains("<p class=\"docs-notice\">Sie lesen die Dokumentation für Version 1.0. <a href=\"/docs/start\">", old);
         Assert.Contains("<meta name=\"robots\" content=\"noindex\">", old);
         Assert.Contains("<a href=\"/docs/v/1.0/start/docker#ports\">Docker</a>", old);
+        // Addresses carry the language prefix, and the version only when it is not the default.
+        var (_, pages) = await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages?locale=en&version=1.0");
+        Assert.Equal("/en/docs/v/1.0/start", pages!["pages"]![0]!["url"]!.GetValue<string>());
+        (_, pages) = await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages?locale=en");
+        Assert.Equal("/en/docs/start", pages!["pages"]![0]!["url"]!.GetValue<string>());
+        Assert.Contains("action=\"/en/docs/v/1.0/search\"", await site.GetAsync("/en/docs/v/1.0/start"));
+        Assert.Contains("action=\"/docs/v/1.0/suche\"", await site.GetAsync("/docs/v/1.0"));
 
         var r = await site.Client.GetAsync("/docs/v/2.0/start?x=1&y=a%20b");
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);

@@ -38,20 +38,6 @@ public class RulesTests
     }
 
     [Fact]
-    public async Task UrlsCarryLanguagePrefixAndNonDefaultVersion()
-    {
-        await using var site = await PublicTests.SeededAsync();
-        await site.PostAsync("/admin/p/docs/versions", ("action", "add"), ("name", "1.0"));
-        await site.PostAsync("/admin/p/docs/versions", ("action", "add"), ("name", "2.0"), ("copyFrom", "1.0"), ("makeDefault", "1"));
-        var (_, old) = await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages?locale=en&version=1.0");
-        Assert.Equal("/en/docs/v/1.0/start", old!["pages"]![0]!["url"]!.GetValue<string>());
-        var (_, current) = await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages?locale=en");
-        Assert.Equal("/en/docs/start", current!["pages"]![0]!["url"]!.GetValue<string>());
-        Assert.Contains("action=\"/en/docs/v/1.0/search\"", await site.GetAsync("/en/docs/v/1.0/start"));
-        Assert.Contains("action=\"/docs/v/1.0/suche\"", await site.GetAsync("/docs/v/1.0"));
-    }
-
-    [Fact]
     public async Task SearchNeedsEveryTermAndRanksTitlesFirst()
     {
         await using var site = await Site.StartAsync();
@@ -62,7 +48,8 @@ public class RulesTests
         var page = await site.GetAsync("/docs/suche?q=docker+compose");
         var html = page[page.IndexOf("<ol class=\"docs-results\">", StringComparison.Ordinal)..];
         Assert.Contains("2 Treffer", page);
-        Assert.True(html.IndexOf(">Docker</a>", StringComparison.Ordinal) < html.IndexOf(">Allgemein</a>", StringComparison.Ordinal));
+        var (title, body) = (html.IndexOf(">Docker</a>", StringComparison.Ordinal), html.IndexOf(">Allgemein</a>", StringComparison.Ordinal));
+        Assert.True(title >= 0 && body > title, $"title hit at {title}, body hit at {body}");
         Assert.DoesNotContain(">Nur</a>", html);
     }
 

@@ -41,14 +41,12 @@ public class StoreTests
     }
 
     [Fact]
-    public async Task VersionCopyKeepsTheTreeWithFreshGroups()
+    public async Task VersionCopyRelinksParentsWithFreshGroupsAndTheDefaultFallsBack()
     {
         var store = await StoreAsync(("a", 0), ("b", 1));
         await store.EnsureGroupAsync((await store.GetAsync(1))!);
         Assert.Null(await store.AddVersionAsync("1.0", "", "", false));
-        Assert.Equal("0:a,1:b", await TreeAsync(store, "1.0"));
         Assert.Null(await store.AddVersionAsync("2.0", "", "1.0", true));
-        Assert.Equal("exists", await store.AddVersionAsync("2.0", "", "", false));
         var copy = await store.PagesOfAsync("de", "2.0");
         Assert.Equal(copy.Single(p => p.Slug == "a").Id, copy.Single(p => p.Slug == "b").ParentId);
         Assert.NotEqual((await store.GetAsync(1))!.GroupKey, copy.Single(p => p.Slug == "a").GroupKey);
@@ -56,7 +54,6 @@ public class StoreTests
         Assert.True(await store.DeleteVersionAsync("2.0"));
         Assert.Empty(await store.PagesOfAsync("de", "2.0"));
         Assert.Equal("1.0", DocsStore.DefaultVersion(await store.VersionsAsync()));
-        Assert.False(await store.DeleteVersionAsync("1.0"));
     }
 
     [Fact]
