@@ -23,13 +23,16 @@ public sealed class PluginHost : IPluginSite, IPluginSettings, IPluginFiles
     public ConcurrentDictionary<string, (string Text, bool Error)?> Sessions { get; } = new();
     // The sanitiser keeps the markup the plug-in's renderer emits (classes, data- attributes, the
     // code block's copy button); scripts, event handlers and javascript: URLs still go.
-    private readonly HtmlSanitizer _sanitizer = new() { AllowDataAttributes = true };
+    private readonly HtmlSanitizer _sanitizer = new()
+    {
+        AllowDataAttributes = true,
+        AllowedAttributes = { "class", "hidden", "role", "loading" },
+        AllowedTags = { "button" },
+    };
 
     public PluginHost(IPlugin plugin, string cultures)
     {
         Locales = cultures.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        _sanitizer.AllowedAttributes.UnionWith(["class", "hidden", "role", "loading"]);
-        _sanitizer.AllowedTags.Add("button");
         plugin.Configure(Registry);
     }
 
