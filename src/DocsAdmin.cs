@@ -406,14 +406,16 @@ internal static class DocsAdmin
 		var newFormat = form.F("format") == "html" ? "html" : "md";
 		// An `html` page posts its body from the rich-text field, a Markdown page from
 		// the textarea.
-		var bodyField = page.Format == "html" ? "body_html" : "body";
-		// The body field is chosen by the stored format, not the posted one, because the form on
-		// screen showed the old format's field. Switching the format takes effect only in the
-		// conversion step below.
+		var shownFormat = form.Form.ContainsKey("body_html") ? "html" : form.Form.ContainsKey("body") ? "md" : page.Format;
+		var bodyField = shownFormat == "html" ? "body_html" : "body";
+		// The body field is chosen by the format the form on screen showed, not the posted one:
+		// the stored format's field, or after a failed save that switched the format, the new
+		// format's field holding the body already converted. Switching the format takes effect
+		// only in the conversion step below.
 		var newBody = form.F(bodyField);
 		// The visual editor holds the state as JSON in a hidden field that is submitted
 		// with the form; a browser without the script simply posts the plain body.
-		if (page.Format != "html" && form.F("md_mode") == "visual" &&
+		if (shownFormat != "html" && form.F("md_mode") == "visual" &&
 		    DocsAdmin.ParseState(form.F("md_visual")) is { } vstate)
 		{
 			// The visual state replaces the textarea body only when the mode is "visual" and the
@@ -422,7 +424,7 @@ internal static class DocsAdmin
 		}
 		// The body is converted only when the format actually changes. Saving in the same format
 		// stores the text as posted.
-		if (newFormat != page.Format)
+		if (newFormat != shownFormat)
 		{
 			if (newFormat == "html")
 			{

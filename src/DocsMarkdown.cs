@@ -678,8 +678,10 @@ public static partial class DocsMarkdown
             string ProtectCodeSpans(string t) => CodeSpanRx().Replace(t, ProtectCodeSpan);
 
             // The backreference pairs backtick runs of equal length; the content is trimmed and
-            // escaped.
-            string ProtectCodeSpan(Match m) => AddSlot("<code>" + EscapeHtml(m.Groups[2].Value.Trim()) + "</code>");
+            // escaped. Escapes do not apply inside code, so each escape slot in it gets its
+            // backslash back: `C:\.x` stays "C:\.x".
+            string ProtectCodeSpan(Match m) => AddSlot("<code>" + EscapeHtml(SlotRx().Replace(m.Groups[2].Value,
+                s => "\\" + WebUtility.HtmlDecode(ResolveSlot(s))).Trim()) + "</code>");
 
             string ProtectImages(string t) => ImageRx().Replace(t, ProtectImage);
 
@@ -785,9 +787,10 @@ public static partial class DocsMarkdown
         }
 
         /// <summary>
-        /// Group 1 is the run of three or more backticks or tildes; group 2 is the info string.
+        /// Group 1 is the run of three or more backticks or tildes; group 2 is the info string,
+        /// which after backticks holds none, so "```x``` text" is a code span, not a fence.
         /// </summary>
-        [GeneratedRegex(@"^(`{3,}|~{3,})(.*)$")]
+        [GeneratedRegex(@"^(`{3,}(?!.*`)|~{3,})(.*)$")]
         private static partial Regex FenceRx();
 
         /// <summary>
@@ -825,7 +828,7 @@ public static partial class DocsMarkdown
         /// Lines that interrupt paragraphs and lazy continuation; tables and rules are not among
         /// them.
         /// </summary>
-        [GeneratedRegex(@"^(?:`{3,}|~{3,}|#{1,6}(?:\s|$)|>|[-*+][ \t]|\d{1,9}[.)][ \t])")]
+        [GeneratedRegex(@"^(?:`{3,}(?!.*`)|~{3,}|#{1,6}(?:\s|$)|>|[-*+][ \t]|\d{1,9}[.)][ \t])")]
         private static partial Regex BlockStartRx();
 
         [GeneratedRegex(@"\\([\\`*_{}\[\]()#+\-.!|~<>=])", RegexOptions.None, RegexBudgetMs)]

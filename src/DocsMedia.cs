@@ -2,10 +2,11 @@
  * Extracts link targets from item bodies, decides which point at stored images, rewrites them
  * through a caller-supplied map, and passes media reads, lookups and uploads to the host site. The
  * static helpers work on text alone. The instance methods share the Supported flag and a
- * name-to-URL cache, so one missing host method disables all three bridge calls for the life of
- * the instance.
+ * cache from name and content to URL, so one missing host method disables all three bridge calls
+ * for the life of the instance.
  */
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace NorreRo.Plugin.Docs;
@@ -68,16 +69,19 @@ internal sealed partial class DocsMedia(IPluginSite site)
     }
 
     /// <summary>
-    /// Keyed by name, ignoring case. The content is not part of the key, and null results are
-    /// cached too, so a missed name is not asked again.
+    /// Keyed by name, ignoring case, and content. Null results are cached too, so a missed name
+    /// with those bytes is not asked again.
     /// </summary>
     readonly Dictionary<string, string?> _found = new(StringComparer.OrdinalIgnoreCase);
+
+    static string Key(string name, byte[] content) => name + "\n" + Convert.ToHexString(SHA256.HashData(content));
 
     public async Task<string?> FindAsync(string name, byte[] content, CancellationToken ct)
     {
         if (!Supported) return null;
-        if (_found.TryGetValue(name, out var cached)) return cached;
-        try { return _found[name] = await Find(site, name, content, ct); }
+        var key = Key(name, content);
+        if (_found.TryGetValue(key, out var cached)) return cached;
+        try { return _found[key] = await Find(site, name, content, ct); }
         catch (MissingMethodException) { Supported = false; return null; }
     }
 
@@ -87,9 +91,9 @@ internal sealed partial class DocsMedia(IPluginSite site)
         try
         {
             var r = await Add(site, name, content, ct);
-            // Only successful adds are cached, so a later FindAsync for the same name returns the
-            // new URL without calling the host.
-            if (r.Ok) _found[name] = r.Url;
+            // Only successful adds are cached, so a later FindAsync for the same name and content
+            // returns the new URL without calling the host.
+            if (r.Ok) _found[Key(name, content)] = r.Url;
             return r.Ok ? (r.Url, null) : (null, r.Error);
         }
         catch (MissingMethodException) { Supported = false; return (null, "unsupported"); }

@@ -129,6 +129,6 @@ internal sealed partial class DocsStore
         // exclamation mark is dropped. Null becomes empty.
         var s = new string((name ?? "").Trim().ToLowerInvariant()
             .Where(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_').ToArray()).Trim('.', '-', '_');
-        return s.Length > 30 ? s[..30] : s;
+        return (s.Length > 30 ? s[..30] : s).TrimEnd('.', '-', '_');
     }
 }

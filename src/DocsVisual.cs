@@ -59,10 +59,10 @@ public static partial class DocsVisual
                     // them are joined with no separator. For example, i 3 then 4 is touching,
                     // while 3 then 5 (a block deleted between) is not.
                     touching = !changed && i >= 0 && i == lastIndex + 1;
-                    // Reset after a raw block, so the next raw block's touching test sees this
-                    // one, and the closing trim below applies only when the final appended block
-                    // is an edited one.
-                    changed = false;
+                    // Reset after a non-empty raw block, so the next raw block's touching test
+                    // sees this one, and the closing trim below applies only when the final
+                    // appended block is an edited one.
+                    if (text.Length > 0) changed = false;
                 }
                 else
                 {
@@ -565,16 +565,16 @@ public static partial class DocsVisual
             // Item bodies, in order; a nested list standing beside the items belongs to the item before
             // it, and any other content outside an item is an item of its own.
             var items = new List<List<Node>>();
+            // One flag per item, read below by its position: an <li> of class docs-task is a
+            // task, an item made of content outside an <li> never is.
+            var tasks = new List<bool>();
             // A nested list with no item before it, or any non-whitespace text or element outside
             // an <li>, becomes an item of its own. Whitespace-only text between items is skipped.
             foreach (var k in list.Kids)
-                if (k.Tag == "li") items.Add(new List<Node>(k.Kids));
+                if (k.Tag == "li") { items.Add(new List<Node>(k.Kids)); tasks.Add(k.HasClass("docs-task")); }
                 else if (k.Tag is "ul" or "ol" && items.Count > 0) items[^1].Add(k);
                 else if (k.Tag is not null || k.Text.Trim().Length > 0)
-                    items.Add(k.Tag is "ul" or "ol" ? new List<Node> { k } : new List<Node> { k });
-
-            // One flag per <li>, read below by the position of each item.
-            var tasks = list.Kids.Where(k => k.Tag == "li").Select(k => k.HasClass("docs-task")).ToList();
+                { items.Add(k.Tag is "ul" or "ol" ? new List<Node> { k } : new List<Node> { k }); tasks.Add(false); }
             var parsed = new List<(string marker, string box, List<string> blocks, bool loose)>();
             var idx = 0;
             foreach (var item in items)
@@ -808,8 +808,7 @@ public static partial class DocsVisual
             // An empty or blank span is returned as that text, with no backticks.
             if (t.Trim().Length == 0) return t;
 
-            // A backslash before an escapable character is doubled so it is not read back as an escape.
-            t = KeepBackslashes(t);
+            // Backslashes stay single: a code span reads them back as written.
             var run = 0; var longest = 0;
             foreach (var c in t) { run = c == '`' ? run + 1 : 0; longest = Math.Max(longest, run); }
             // "a`b" has a longest run of 1, so it becomes "`` a`b ``", while "x" becomes "`x`".

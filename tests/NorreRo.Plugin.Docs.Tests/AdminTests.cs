@@ -61,6 +61,13 @@ public class AdminTests
         await site.PostAsync("/admin/p/docs/pages/1", ("action", "save"), ("title", "Über uns"), ("parent", "0"),
             ("body_html", html["body"]!.GetValue<string>()), ("format", "md"), ("published", "1"));
         Assert.Equal(markdown + "\n", (await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages/1")).Json!["body"]!.GetValue<string>());
+        // A switch to HTML refused for its blank title shows the converted body, and the corrected post keeps it.
+        var refusedSwitch = await (await site.PostAsync("/admin/p/docs/pages/1", ("action", "save"), ("title", " "), ("parent", "0"),
+            ("body", markdown), ("format", "html"), ("published", "1"))).Content.ReadAsStringAsync();
+        var shown = WebUtility.HtmlDecode(Regex.Match(refusedSwitch, "<textarea name=\"body_html\"[^>]*>\n?(.*?)</textarea>", RegexOptions.Singleline).Groups[1].Value);
+        await site.PostAsync("/admin/p/docs/pages/1", ("action", "save"), ("title", "Über uns"), ("parent", "0"), ("body_html", shown),
+            ("format", "html"), ("published", "1"));
+        Assert.Equal(html["body"]!.GetValue<string>(), (await site.SendJsonAsync(HttpMethod.Get, "/api/p/docs/pages/1")).Json!["body"]!.GetValue<string>());
 
         var start = await site.GetAsync("/admin/p/docs/pages/0?translationOf=1&lang=en&v=");
         Assert.Contains("Übersetzung von „Über uns“ (DE)", start);

@@ -30,11 +30,11 @@ public class EditorTests
         Assert.Contains("<a href=\"doc:ziel#ports\" class=\"docs-doclink\">Ziel</a>", blocks[5]!["html"]!.GetValue<string>());
 
         // As the script hands it back: the heading edited, the task box ticked, the rest untouched.
-        blocks[1] = new JsonObject { ["html"] = "<h3>Neuer <b>Kopf</b></h3>" };
+        blocks[1] = new JsonObject { ["html"] = "<h3>Neuer <b>Kopf</b> <code>C:\\.x</code></h3>" };
         blocks[3] = new JsonObject { ["html"] = "<ul><li class=\"docs-task\"><input type=\"checkbox\" checked> offen</li></ul>" };
         blocks[4]!["html"] = "ignored while raw stands";
         var markdown = (await ConvertAsync(site, ("action", "markdown"), ("visual", state.ToJsonString())))["markdown"]!.GetValue<string>();
-        Assert.Equal("Vorwort\n\n### Neuer **Kopf**\n\nErster   Absatz mit *Stil*.\n\n- [x] offen\n\n```js\nlet a = 1;\n```\n\n[Ziel](doc:ziel#ports)\n", markdown);
+        Assert.Equal("Vorwort\n\n### Neuer **Kopf** `C:\\.x`\n\nErster   Absatz mit *Stil*.\n\n- [x] offen\n\n```js\nlet a = 1;\n```\n\n[Ziel](doc:ziel#ports)\n", markdown);
 
         var preview = await ConvertAsync(site, ("action", "preview"), ("mode", "visual"), ("visual", state.ToJsonString()), ("title", "Titel"));
         Assert.StartsWith("<!doctype html>", preview["html"]!.GetValue<string>());

@@ -76,6 +76,9 @@ public class RulesTests
         Assert.Contains("<span class=\"docs-broken\">b</span>", doc.Html);
         Assert.DoesNotContain("javascript", doc.Html);
         Assert.Contains("&lt;b&gt;roh&lt;/b&gt;", doc.Html);
+        // Code spans keep their backslashes, and a line opening with one is no fence.
+        Assert.Equal("<p>Pfad <code>C:\\Users\\.config</code></p><p><code>x</code> vorn</p><p>Text</p>",
+            DocsMarkdown.Render("Pfad `C:\\Users\\.config`\n\n```x``` vorn\n\nText").Html);
         var html = DocsMarkdown.FromHtml("<h2>Eins</h2><p>x</p><h3 id=\"alt\">Zwei</h3>");
         Assert.Equal(["eins", "zwei"], html.Toc.Select(t => t.Id));
     }
