@@ -15,7 +15,7 @@ using System.Text.Json.Nodes;
 namespace NorreRo.Plugin.Docs;
 
 /// <summary>The admin: pages, drafts, translations and versions, with the visual
-/// Markdown editor (issue #16).</summary>
+/// Markdown editor.</summary>
 internal static class DocsAdmin
 {
 	/// <summary>
@@ -311,7 +311,7 @@ internal static class DocsAdmin
 	}
 
 	/// <summary>Create or edit one page. `?parent=` pre-selects the enclosing page when
-	/// a child page is created (issue #16); `?translationOf=` starts a translation.</summary>
+	/// a child page is created; `?translationOf=` starts a translation.</summary>
 	public static async Task<PluginResult> EditAsync(IPluginContext ctx, CancellationToken ct)
 	{
 		// Each request builds its own store over the plugin data. Nothing is kept between
@@ -689,7 +689,7 @@ internal static class DocsAdmin
 			title);
 	}
 
-	// MARK: - Visual Markdown editor (admin only, issue #16)
+	// MARK: - Visual Markdown editor (admin only)
 
 	/// Every plugin-drawn string the editor needs, rendered here so the
 	/// screen carries pure data.
