@@ -499,8 +499,8 @@ internal static class DocsAdmin
 			// Moving a subtree must keep its deepest page at depth 5 or less. With a parent at
 			// depth 3 and a subtree two levels deep, 3+1+2 = 6 is rejected, while a subtree one
 			// level deep gives 5 and passes.
-			if (parentNode.Depth + 1 + subtree >= 6)
-				return (0, ctx.T("docs.admin.tooDeep", 6), read);
+			if (parentNode.Depth + 1 + subtree >= DocsStore.MaxDepth)
+				return (0, ctx.T("docs.admin.tooDeep", DocsStore.MaxDepth), read);
 		}
 		// A new or moved page goes to the end of its parent unless a sort value was typed.
 		if ((page.Id == 0 || read.ParentId != page.ParentId)

@@ -247,7 +247,7 @@ internal static class DocsOps
         if (segs.Count == 0 || segs.Any(s => s.Length == 0))
             return Error("A path is needed (slugs joined by '/').");
         // Depth is counted in segments: "a/b/c/d/e/f" is accepted, a seventh segment is refused.
-        if (segs.Count > 6)
+        if (segs.Count > DocsStore.MaxDepth)
             return Error("A page may sit at most 6 levels deep.");
         // Only the first segment is checked, because only a top-level slug shares the docs' own
         // addresses.

@@ -533,9 +533,9 @@ internal static class DocsTransfer
                 continue;
             }
             // Paths deeper than six segments are rejected.
-            if (segments.Count > 6)
+            if (segments.Count > DocsStore.MaxDepth)
             {
-                plan.Add(new PlanItem(f, "error", title, Array.Empty<string>(), ctx.T("docs.io.errDepth", 6)));
+                plan.Add(new PlanItem(f, "error", title, Array.Empty<string>(), ctx.T("docs.io.errDepth", DocsStore.MaxDepth)));
                 continue;
             }
             if (DocsStore.ReservedSlugs.Contains(segments[0]))
