@@ -430,12 +430,12 @@ internal static class DocsAdmin
 			{
 				// Markdown goes through the exact renderer the storefront uses, so what is
 				// stored is what would have been shown.
-				var httpView = await DocsView.CreateAsync(ctx, page.Locale, page.Version, true, ct);
+				var view = await DocsView.CreateAsync(ctx, page.Locale, page.Version, true, ct);
 				// Links to other doc pages are resolved through the view for this page's language
 				// and version. Callout titles come from the "docs.alert.*" texts.
 				var rendered = DocsMarkdown.Render(newBody, new DocsMarkdown.Options
 				{
-					ResolveDoc = httpView.Resolve,
+					ResolveDoc = view.Resolve,
 					AlertTitle = k => ctx.T("docs.alert." + k),
 				});
 				// Rendering adds "#" permalink anchors with the docs-anchor class to headings.

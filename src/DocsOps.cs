@@ -546,13 +546,13 @@ internal static class DocsOps
         // The old parent is used only if it still exists in the same language and version;
         // otherwise the page returns at the top (0).
         var parent = page.ParentId > 0 ? await store.GetAsync(page.ParentId, ct) : null;
-        var splace = parent != null && parent.Locale == page.Locale && parent.Version == page.Version ? parent.Id : 0;
+        var parentId = parent != null && parent.Locale == page.Locale && parent.Version == page.Version ? parent.Id : 0;
         // Passing 0 as the last argument asks for a slug at that place without reference to any
         // existing page; the result can differ from the old slug, which the code below accounts
         // for.
-        var slug = await store.FreeSlugAsync(page.Slug, splace, page.Locale, page.Version, 0, ct);
+        var slug = await store.FreeSlugAsync(page.Slug, parentId, page.Locale, page.Version, 0, ct);
         // Id 0 makes the save create a new row; pid is the id the children are moved under.
-        var pid = await store.SaveAsync(page with { Id = 0, ParentId = splace, Slug = slug }, ct);
+        var pid = await store.SaveAsync(page with { Id = 0, ParentId = parentId, Slug = slug }, ct);
         var slugs = a?["slugs"] as JsonArray;
         // Child ids that are not numbers become 0, which GetAsync then resolves like any other id
         // and the checks below filter.
@@ -575,7 +575,7 @@ internal static class DocsOps
         // children sit under the restored page, a second query with pid may return the old slug.
         if (slug != page.Slug)
         {
-            var again = await store.FreeSlugAsync(page.Slug, splace, page.Locale, page.Version, pid, ct);
+            var again = await store.FreeSlugAsync(page.Slug, parentId, page.Locale, page.Version, pid, ct);
             // The rename happens only when the query gives back exactly the slugified old slug,
             // compared ignoring case, and the new page can still be read.
             if (again.Equals(PluginText.Slugify(page.Slug), StringComparison.OrdinalIgnoreCase) && await store.GetAsync(pid, ct) is { } back)
@@ -603,14 +603,14 @@ internal static class DocsOps
         // unknown id ends the search.
         if (match is null && a != null && Str(a, "path").Length > 0
             && DateTime.TryParse(Str(a, "created"), System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.RoundtripKind, out var relevant))
+                System.Globalization.DateTimeStyles.RoundtripKind, out var created))
         {
             // The lookup's error is discarded: no page at the path simply leaves match null.
             var (found, _, _, _, _) = await FindAsync(ctx, new JsonObject { ["path"] = Str(a, "path"),
                 ["locale"] = Str(a, "locale"), ["version"] = Str(a, "version") }, ct);
             // The time check keeps a different page later created at the same path from being
             // removed.
-            if (found?.Page is { } f && SameTime(f.CreatedAt, relevant)) match = f;
+            if (found?.Page is { } f && SameTime(f.CreatedAt, created)) match = f;
         }
         // A page already gone is answered as applied, since the state the undo wants already
         // holds.

@@ -269,7 +269,7 @@ internal static class DocsTransfer
                     var p = node.Page;
                     // A translation names its source page by URL, so it keeps its link
                     // when the archive is imported on an empty database.
-                    string? group = null;
+                    string? translationOf = null;
                     // Only pages outside the default language that share a GroupKey with another
                     // page can name a source page.
                     if (locale != defLocale && p.GroupKey.Length > 0)
@@ -279,8 +279,8 @@ internal static class DocsTransfer
                         // exists, the field is left out.
                         var origin = all.FirstOrDefault(o =>
                             o.GroupKey == p.GroupKey && o.Locale == defLocale && o.Version == version);
-                        if (origin is not null && trees.TryGetValue((defLocale, version), out var ref0))
-                            group = ref0.Find(origin.Id)?.Path;
+                        if (origin is not null && trees.TryGetValue((defLocale, version), out var sourceTree))
+                            translationOf = sourceTree.Find(origin.Id)?.Path;
                     }
                     var meta = new FrontMatter
                     {
@@ -288,7 +288,7 @@ internal static class DocsTransfer
                         Summary = p.Summary,
                         Icon = p.Icon,
                         Sort = p.Sort,
-                        TranslationOf = group,
+                        TranslationOf = translationOf,
                         Draft = !p.Published,
                         Format = p.Format == "html" ? "html" : null,
                     };
@@ -304,15 +304,15 @@ internal static class DocsTransfer
 
             var media = new DocsMedia(ctx.Site);
             // Each distinct reference found in any body is visited once, even if many pages use
-            // it. The loop variable is named locale but holds a reference URL.
-            foreach (var locale in all.SelectMany(p => DocsMedia.References(p.Body))
+            // it.
+            foreach (var reference in all.SelectMany(p => DocsMedia.References(p.Body))
                          .Distinct(StringComparer.Ordinal))
             {
                 // Only local /uploads/ links whose file name NameOf can extract are packed, as
                 // media/{name}.
-                if (!locale.StartsWith("/uploads/", StringComparison.Ordinal)
-                    || DocsMedia.NameOf(locale) is null) continue;
-                var f = await media.ReadAsync(locale, ct);
+                if (!reference.StartsWith("/uploads/", StringComparison.Ordinal)
+                    || DocsMedia.NameOf(reference) is null) continue;
+                var f = await media.ReadAsync(reference, ct);
                 if (f is null)
                 {
                     // No local file behind the link: the archive cannot carry what is not
@@ -320,7 +320,7 @@ internal static class DocsTransfer
                     if (media.Supported) continue;
                     break;
                 }
-                var entry = zip.CreateEntry("media/" + DocsMedia.NameOf(locale), CompressionLevel.Optimal);
+                var entry = zip.CreateEntry("media/" + DocsMedia.NameOf(reference), CompressionLevel.Optimal);
                 await using var s = entry.Open();
                 await s.WriteAsync(f.Content, ct);
             }

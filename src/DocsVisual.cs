@@ -405,8 +405,8 @@ public static partial class DocsVisual
                     return List(n);
                 case "table":
                     {
-                        var t2 = Table(n);
-                        return t2 is null ? Array.Empty<string>() : new[] { t2 };
+                        var table = Table(n);
+                        return table is null ? Array.Empty<string>() : new[] { table };
                     }
                 case "div":
                     {
@@ -421,7 +421,7 @@ public static partial class DocsVisual
                             // A data-kind outside AlertKinds falls back to a docs-callout-<kind>
                             // class. For example, class "docs-callout docs-callout-tip" gives
                             // "tip", because "docs-callout" alone lacks the trailing hyphen.
-                            if (!AlertKinds.Contains(kind)) { var c2 = n.ClassStarting("docs-callout-"); kind = c2 is not null && AlertKinds.Contains(c2) ? c2 : "note"; }
+                            if (!AlertKinds.Contains(kind)) { var fromClass = n.ClassStarting("docs-callout-"); kind = fromClass is not null && AlertKinds.Contains(fromClass) ? fromClass : "note"; }
                             return Quoted(Blocks(n.Kids), kind);
                         }
                         if (n.HasClass("docs-code"))
@@ -593,10 +593,10 @@ public static partial class DocsVisual
                 }
                 else if (idx < tasks.Count && tasks[idx]) box = "[ ] ";
                 idx++;
-                var first2 = kids.FirstOrDefault(k => k.Tag is not null || k.Text.Trim().Length > 0);
+                var firstContent = kids.FirstOrDefault(k => k.Tag is not null || k.Text.Trim().Length > 0);
                 // An item whose first content is a <p> is loose, and that makes the whole list
                 // loose below.
-                var loose = first2 is not null && first2.Tag == "p";
+                var loose = firstContent is not null && firstContent.Tag == "p";
                 // head is the inline content before the first block child and becomes the item's
                 // opening paragraph; tail is everything from that block on.
                 var head = kids.TakeWhile(k => !IsBlock(k)).ToList();
