@@ -90,7 +90,7 @@ internal static class DocsOps
         // Creates or changes a page by its PATH; the body is Markdown (headings, code fences, tables, > [!NOTE] callouts,
         // [links](doc:other/page)) or formatted text with "format": "html". Accepts one page or {"pages":[…]}; a batch
         // runs in order and one failure is answered, not thrown.
-        b.Api("PUT", "pages", (PluginHandler)PutAsync,
+        b.Api("PUT", "pages", PutAsync,
             write with { Summary = "Seite(n) anlegen oder ändern, nach Pfad · create or update page(s) by path; body: one page or {\"pages\":[…]} (≤ 500, top down)",
                 Example = "{\"pages\":[{\"path\":\"start\",\"title\":\"Erste Schritte\",\"body\":\"## …\"},{\"path\":\"start/installation\",\"title\":\"Installation\",\"body\":\"…\"}]}" });
 

@@ -574,7 +574,7 @@ public static partial class DocsVisual
                 if (k.Tag == "li") { items.Add(new List<Node>(k.Kids)); tasks.Add(k.HasClass("docs-task")); }
                 else if (k.Tag is "ul" or "ol" && items.Count > 0) items[^1].Add(k);
                 else if (k.Tag is not null || k.Text.Trim().Length > 0)
-                { items.Add(k.Tag is "ul" or "ol" ? new List<Node> { k } : new List<Node> { k }); tasks.Add(false); }
+                { items.Add(new List<Node> { k }); tasks.Add(false); }
             var parsed = new List<(string marker, string box, List<string> blocks, bool loose)>();
             var idx = 0;
             foreach (var item in items)
