@@ -820,7 +820,7 @@ internal static class DocsAdmin
 					: "";
 				// Any "</style" in the site's custom CSS is rewritten, ignoring case, so the
 				// setting cannot end the style element early.
-				var customCss = (ctx.Settings.Get("customCss") ?? "")
+				var customCss = (ctx.Settings.Get(DocsSettings.CustomCss) ?? "")
 					.Replace("</style", "<\\/style", StringComparison.OrdinalIgnoreCase);
 				// The preview needs no UI framework; the storefront stylesheet and the app's
 				// real HTML structure are enough to look like the storefront.

@@ -415,7 +415,7 @@ internal static class DocsHtml
         // Custom CSS from the settings is appended after the bundled Css, so at equal specificity
         // its rules come later and take precedence. Each "</style", matched case-insensitively,
         // becomes "<\/style", so the setting's text cannot end the style element early.
-        var css = (ctx.Settings.Get("customCss") ?? "").Replace("</style", "<\\/style", StringComparison.OrdinalIgnoreCase);
+        var css = (ctx.Settings.Get(DocsSettings.CustomCss) ?? "").Replace("</style", "<\\/style", StringComparison.OrdinalIgnoreCase);
         // The deferred script is placed after the markup, inside the returned body.
         var js = "<script src=\"" + HtmlEscape(ctx.AssetUrl("docs.js")) + "\" defer></script>";
         // The container wrapper matches the first Css rule for the content width, and the .docs
@@ -425,7 +425,7 @@ internal static class DocsHtml
         var head = new List<KeyValuePair<string, string>>();
         // noindex is added when the caller asks for it or when the "indexing" setting is off, so
         // hidden pages and a non-indexed docs area are both excluded.
-        if (noIndex || !ctx.Settings.GetBool("indexing")) head.Add(new("robots", "noindex"));
+        if (noIndex || !ctx.Settings.GetBool(DocsSettings.Indexing)) head.Add(new("robots", "noindex"));
         var r = PluginResult.Page(inner, title, description, head);
         // The status is changed only when it differs from 200.
         return status == 200 ? r : r.WithStatus(status);

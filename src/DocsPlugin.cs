@@ -30,7 +30,7 @@ public sealed partial class DocsPlugin : IPlugin
     {
         // With indexing switched off in settings, the sitemap gets no documentation entries at
         // all.
-        if (!ctx.Settings.GetBool("indexing"))
+        if (!ctx.Settings.GetBool(DocsSettings.Indexing))
         {
             return Array.Empty<SitemapEntry>();
         }

@@ -150,7 +150,7 @@ internal static class DocsPublic
             ["versions_html"] = DocsHtml.Versions(v, x => DocsUrls.Home(ctx, v.Locale, x.Name, v.DefaultVersion)),
             ["sidebar_html"]  = DocsHtml.Sidebar(v, null),
             ["notice_html"]   = OldVersionNotice(v),
-            ["sections_html"] = DocsHtml.Sections(v, ctx.Settings.Get("homeLayout"))
+            ["sections_html"] = DocsHtml.Sections(v, ctx.Settings.Get(DocsSettings.HomeLayout))
         });
 
         // The intro doubles as the meta description. Any version other than the default is marked
@@ -207,7 +207,7 @@ internal static class DocsPublic
             ["title"]         = page.Title,
             ["summary"]       = page.Summary,
             ["nav_label"]     = NavLabel(ctx),
-            ["updated"]       = ctx.Settings.GetBool("lastUpdated") && page.UpdatedAt > DateTime.MinValue
+            ["updated"]       = ctx.Settings.GetBool(DocsSettings.LastUpdated) && page.UpdatedAt > DateTime.MinValue
                                     ? ctx.T("docs.updated", DocsHtml.Date(page.UpdatedAt, v.Locale)) : "",
             ["crumbs_html"]   = DocsHtml.Crumbs(v, node, null),
             ["notice_html"]   = notice.ToString(),
@@ -216,8 +216,8 @@ internal static class DocsPublic
             ["versions_html"] = DocsHtml.Versions(v, x => pageVers.TryGetValue(x.Name, out var t) ? t : DocsUrls.Home(ctx, v.Locale, x.Name, v.DefaultVersion)),
             ["content_html"]  = rd.Html,
             ["children_html"] = DocsHtml.Children(v, node),
-            ["toc_html"]      = ctx.Settings.GetBool("toc") ? DocsHtml.Toc(ctx, rd.Toc) : "",
-            ["prevnext_html"] = ctx.Settings.GetBool("prevNext") ? DocsHtml.PrevNext(v, node) : "",
+            ["toc_html"]      = ctx.Settings.GetBool(DocsSettings.Toc) ? DocsHtml.Toc(ctx, rd.Toc) : "",
+            ["prevnext_html"] = ctx.Settings.GetBool(DocsSettings.PrevNext) ? DocsHtml.PrevNext(v, node) : "",
             ["edit_html"]     = editLink
         });
 
