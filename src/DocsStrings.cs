@@ -65,7 +65,7 @@ internal static class DocsStrings
         _all ??= Core.Concat(Placeholders()).ToArray();
 
     /// <summary>
-    /// Die Beschriftungen der Platzhalter der Designteile (DocsHtml.Placeholders.cs).
+    /// Die Beschriftungen der Platzhalter der Designteile (DocsHtml).
     /// Ein Platzhalter ohne Eintrag hier wird mit seinem rohen Namen beschriftet.
     /// </summary>
     private static IEnumerable<(string Key, string De, string En)> Placeholders()
